@@ -446,13 +446,12 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
                 BluetoothDevice.GetDeviceSelectorFromPairingState(true),
             };
 
-            // Only ProtocolId and signal strength are requested here. The mapping code casts the
-            // IsConnected property directly, so this depends on that property being present
-            // anyway.
+            // Only ProtocolId, signal strength and IsConnected are requested here.
             var pairedDevices = await DeviceInformation.FindAllAsync(this.buildAQSFilter(AQSFilters), new List<String>()
             {
                 "System.Devices.AepService.ProtocolId",
-                SIGNAL_STRENGTH
+                SIGNAL_STRENGTH,
+                "System.Devices.Aep.IsConnected"
             });
 
             var bondedDevices = new List<DiscoveredDevice>();

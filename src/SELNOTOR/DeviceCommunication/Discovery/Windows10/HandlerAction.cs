@@ -1,0 +1,12 @@
+namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
+{
+    /// <summary>
+    /// Kind of a queued device watcher event.
+    /// </summary>
+    public enum HandlerAction
+    {
+        Added,
+        Updated,
+        Removed
+    }
+}

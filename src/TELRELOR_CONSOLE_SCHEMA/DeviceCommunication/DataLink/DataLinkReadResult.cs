@@ -1,0 +1,10 @@
+namespace TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.DataLink
+{
+    public class DataLinkReadResult<T>
+    {
+        public bool Success { get; set; }
+        public int ErrorCode { get; set; }
+        public string ErrorMessage { get; set; }
+        public T Data { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Discovery
+{
+    public class ScanFinishedEventArgs : EventArgs
+    {
+    }
+}
