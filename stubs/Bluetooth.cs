@@ -20,7 +20,6 @@ namespace Windows.Devices.Bluetooth
 
     public enum BluetoothCacheMode
     {
-        Cached = 0,
         Uncached = 1
     }
 

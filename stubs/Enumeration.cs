@@ -26,7 +26,6 @@ namespace Windows.Devices.Enumeration
     [Flags]
     public enum DevicePairingKinds
     {
-        None = 0,
         ConfirmOnly = 1,
         DisplayPin = 2,
         ProvidePin = 4,

@@ -21,13 +21,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
-        None = 0,
         Notify = 1
     }
 
     public enum GattWriteOption
     {
-        WriteWithResponse = 0,
         WriteWithoutResponse = 1
     }
 

@@ -44,7 +44,7 @@ namespace StandIn
         /// </summary>
         public List<byte[]> Received { get; } = new List<byte[]>();
 
-        public bool IsConnected { get; private set; }
+        internal bool IsConnected { get; private set; }
         internal event Action ConnectionChanged;
 
         internal Guid ProtocolId => IsLowEnergy ? LowEnergyProtocolId : ClassicProtocolId;

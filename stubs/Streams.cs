@@ -24,7 +24,6 @@ namespace Windows.Storage.Streams
 
     public enum InputStreamOptions
     {
-        None = 0,
         Partial = 1
     }
 
