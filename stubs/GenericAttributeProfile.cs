@@ -118,8 +118,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     /// <summary>
     /// The dive computer's characteristic. It joins the chunks written to it (byte 0 frame count,
-    /// byte 1 index, then payload) and, when notifications are on, echoes each whole message as one
-    /// notification: byte 0 index 0, byte 1 total 1, then the message.
+    /// byte 1 index, then payload) and, when notifications are on, echoes each whole message framed
+    /// the same way, one notification a frame. A write or notification carries at most
+    /// MaxPduSize - 3 bytes.
     /// </summary>
     public class GattCharacteristic
     {
@@ -157,7 +158,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             if (!_device.IsConnected)
                 return Task.FromResult(GattCommunicationStatus.Unreachable);
             var chunk = value.ToArray();
-            if (chunk.Length < 2)
+            var maxLength = _device.MaxPduSize - 3;
+            if (chunk.Length < 2 || chunk.Length > maxLength)
                 return Task.FromResult(GattCommunicationStatus.ProtocolError);
             _device.Received.Add(chunk);
 
@@ -167,10 +169,15 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             if (chunk[1] + 1 < chunk[0])
                 return Task.FromResult(GattCommunicationStatus.Success);
 
-            var notification = new byte[] { 0, 1 }.Concat(_message).ToArray();
+            var message = _message.ToArray();
             _message.Clear();
-            if (_notify)
-                ValueChanged?.Invoke(this, new GattValueChangedEventArgs(notification.AsBuffer()));
+            var payloadLength = maxLength - 2;
+            var frameCount = Math.Max(1, (message.Length + payloadLength - 1) / payloadLength);
+            for (var index = 0; _notify && index < frameCount; index++)
+            {
+                var frame = new byte[] { (byte)frameCount, (byte)index }.Concat(message.Skip(index * payloadLength).Take(payloadLength));
+                ValueChanged?.Invoke(this, new GattValueChangedEventArgs(frame.ToArray().AsBuffer()));
+            }
             return Task.FromResult(GattCommunicationStatus.Success);
         }
     }

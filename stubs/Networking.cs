@@ -27,11 +27,12 @@ namespace Windows.Networking.Sockets
 
     /// <summary>
     /// Connects to the classic dive computer at a host name "(aa:bb:cc:dd:ee:ff)" over an
-    /// in-memory link that echoes every byte written to it.
+    /// in-memory link that echoes every byte written to it; Dispose closes that link.
     /// </summary>
-    public class StreamSocket
+    public class StreamSocket : IDisposable
     {
         private EchoLink _link;
+        private SimulatedDevice _device;
 
         public IInputStream InputStream => _link;
         public IOutputStream OutputStream => _link;
@@ -42,8 +43,11 @@ namespace Windows.Networking.Sockets
             if (device == null || !device.InRange || device.RefusesSockets)
                 throw new InvalidOperationException("The remote device did not accept the connection: " + remoteHostName.RawName);
             _link = new EchoLink(device);
+            _device = device;
             device.SetConnected(true);
             return Task.CompletedTask;
         }
+
+        public void Dispose() => _device?.SetConnected(false);
     }
 }

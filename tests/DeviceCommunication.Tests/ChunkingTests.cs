@@ -28,15 +28,36 @@ namespace DeviceCommunication.Tests
         }
 
         [Fact]
-        public void IndexZeroStartsAMessageAndCompletesIt()
+        public void ReceiveBufferJoinsChunkerFramesAndCompletesOnTheLast()
+        {
+            var data = Enumerable.Range(0, 45).Select(i => (byte)i).ToArray();
+            var frames = BluetoothLeChunker.ChunkData(data);
+            var buffer = new BluetoothLEChunkedReceiveBuffer();
+
+            buffer.OnData(frames[0]);
+            var completeAfterFirst = buffer.Complete;
+            buffer.OnData(frames[1]);
+            buffer.OnData(frames[2]);
+
+            Assert.False(completeAfterFirst);
+            Assert.True(buffer.Complete);
+            Assert.Equal(data, buffer.Data);
+        }
+
+        [Fact]
+        public void FirstFrameOfANextMessageDropsTheLastOne()
         {
             var buffer = new BluetoothLEChunkedReceiveBuffer();
-            buffer.OnData(new byte[] { 3, 9, 1, 1 });
+            buffer.OnData(new byte[] { 1, 0, 1, 2 });
+            var first = buffer.Data;
 
-            buffer.OnData(new byte[] { 0, 1, 5, 6 });
+            buffer.OnData(new byte[] { 2, 0, 5, 6 });
+            var completeAfterStart = buffer.Complete;
+            buffer.OnData(new byte[] { 2, 1, 7 });
 
-            Assert.True(buffer.Complete);
-            Assert.Equal(new byte[] { 5, 6 }, buffer.Data);
+            Assert.Equal(new byte[] { 1, 2 }, first);
+            Assert.False(completeAfterStart);
+            Assert.Equal(new byte[] { 5, 6, 7 }, buffer.Data);
         }
 
         [Fact]
@@ -49,19 +70,6 @@ namespace DeviceCommunication.Tests
 
             Assert.False(buffer.Complete);
             Assert.Empty(buffer.Data);
-        }
-
-        [Fact]
-        public void CompletesWhenIndexIsTotalPlusOne()
-        {
-            var buffer = new BluetoothLEChunkedReceiveBuffer();
-
-            buffer.OnData(new byte[] { 1, 5, 10 });
-            Assert.False(buffer.Complete);
-            buffer.OnData(new byte[] { 6, 5, 11 });
-
-            Assert.True(buffer.Complete);
-            Assert.Equal(new byte[] { 10, 11 }, buffer.Data);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace DeviceCommunication.Tests
             Assert.True(device.IsPaired);
             Assert.True(send.Success);
             Assert.Equal(new byte[] { 1, 2, 0xC0 }, read.Data);
-            Assert.Equal(1, link.FramesReady);
+            Assert.Equal(0, link.FramesReady);
             Assert.True(disconnect.Success);
             Assert.Equal("1A7DDA7113", await Within(disconnected));
         }
@@ -82,16 +82,21 @@ namespace DeviceCommunication.Tests
         }
 
         [Fact]
-        public async Task BytesWithoutEndMakeNoFrame()
+        public async Task BytesWithoutEndMakeNoFrameAndEachEndClosesOne()
         {
             Classic(0x1A7DDA7113, paired: true);
             var link = (await _connector.ConnectToDeviceAsync("1A7DDA7113", 1)).DeviceConnection;
 
             await link.SendAsync(new byte[] { 1, 2, 3 });
             var read = await link.readFrameAsync(300);
+            await link.SendAsync(new byte[] { 0xC0, 4, 0xC0 });
+            var first = await link.readFrameAsync(2000);
+            var second = await link.readFrameAsync(2000);
             await link.Disconnect();
 
             Assert.Equal(10, read.ErrorCode);
+            Assert.Equal(new byte[] { 1, 2, 3, 0xC0 }, first.Data);
+            Assert.Equal(new byte[] { 4, 0xC0 }, second.Data);
         }
 
         [Fact]

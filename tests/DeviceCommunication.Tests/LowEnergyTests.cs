@@ -45,16 +45,20 @@ namespace DeviceCommunication.Tests
         {
             var device = LowEnergy(0xC0FFEE, pchmp: false, legacy: true);
             device.MaxPduSize = 247;
+            LowEnergy(0xBEEF, pchmp: false, legacy: true);
 
             var query = await _connector.GetAvailableConnectionProtocols("C0FFEE", 2);
             var link = (await _connector.ConnectToDeviceAsync("C0FFEE", 2)).DeviceConnection;
             await link.SendAsync(new byte[100]);
             var read = await link.readFrameAsync(1000);
+            var smallPduLink = (await _connector.ConnectToDeviceAsync("BEEF", 2)).DeviceConnection;
+            var smallPduSend = await smallPduLink.SendAsync(new byte[30]);
 
             Assert.Equal(new[] { 1 }, query.ConnectionProtocols);
             Assert.Equal(1, link.ConnectionProtocol);
             Assert.Equal(59, device.Received.Max(chunk => chunk.Length));
             Assert.Equal(100, read.Data.Length);
+            Assert.True(smallPduSend.Success);
         }
 
         [Fact]

@@ -24,8 +24,7 @@ namespace TELRELOR.DeviceCommunication.DataLink
         int ConnectionProtocol { get; }
         
         /// <summary>
-        /// Counts frames buffered by the link; whether consumed frames are included depends on the
-        /// implementation.
+        /// Counts frames buffered by the link and not yet read.
         /// </summary>
         int FramesReady { get; }
     }

@@ -12,8 +12,8 @@ using Windows.Storage.Streams;
 namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
 {
     /// <summary>
-    /// Reads a stream socket in a background loop and treats each read that leaves the pending
-    /// bytes ending in SLIP_END as one finished frame.
+    /// Reads a stream socket in a background loop and cuts the pending bytes after each SLIP_END
+    /// into one finished frame.
     /// </summary>
     public class Win10BTClassicDatalink : IDiveComputerDataLink
     {
@@ -31,7 +31,6 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
         
         private readonly object _btFrameBufferLock ;
         private List<byte[]> _btFrameBuffer ;
-        private int _consumeIndex;
         private List<byte> _btFrameBufferChunk;
 
 
@@ -88,8 +87,8 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
         private const int SLIP_ERROR = 1;
 
         /// <summary>
-        /// Read errors are swallowed, so a failed read adds nothing and the loop tries again while
-        /// connected.
+        /// Read errors are swallowed, so a failed read adds nothing and the loop tries again after
+        /// TASK_DELAY_MS while connected.
         /// </summary>
         public async Task readLoop()
         {
@@ -107,21 +106,22 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
                         var data = this._reader.ReadBuffer(this._reader.UnconsumedBufferLength);
                         chunkBytes.AddRange(data.ToArray());
                     } catch(Exception) {
+                        await Task.Delay(TASK_DELAY_MS);
                     }
              
                 this._btFrameBufferChunk.AddRange(chunkBytes.ToArray());
                 
-                // A frame ends only when the last byte of the accumulated data is SLIP_END; if an
-                // END byte arrives mid-read followed by more data, the bytes stay pending until a
-                // later read ends in END.
-                if (this._btFrameBufferChunk.Count > 0 && this._btFrameBufferChunk[this._btFrameBufferChunk.Count - 1] == Win10BTClassicDatalink.SLIP_END)
+                // A frame ends at each SLIP_END byte; bytes after the last END stay pending until a
+                // later read brings their END.
+                int endIndex;
+                while ((endIndex = this._btFrameBufferChunk.IndexOf(Win10BTClassicDatalink.SLIP_END)) >= 0)
                 {
                     // we have a complete message
                     lock (_btFrameBufferLock)
                     {
                         // A frame keeps its trailing SLIP_END byte.
-                        this._btFrameBuffer.Add(this._btFrameBufferChunk.ToArray());
-                        this._btFrameBufferChunk = new List<byte>();
+                        this._btFrameBuffer.Add(this._btFrameBufferChunk.GetRange(0, endIndex + 1).ToArray());
+                        this._btFrameBufferChunk.RemoveRange(0, endIndex + 1);
                     }
 
                     OnFrameReady?.Invoke(this, EventArgs.Empty);
@@ -135,8 +135,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
         
         
         /// <summary>
-        /// Frames are never removed; _consumeIndex moves forward, so the list keeps every frame
-        /// received and FramesReady counts consumed ones too.
+        /// A frame is removed once it is read, so FramesReady counts unread frames only.
         /// </summary>
         public async Task<DataLinkReadResult<byte[]>> readFrameAsync(int timeoutMs)
         {
@@ -147,10 +146,10 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
                
                 lock (_btFrameBufferLock)
                 {
-                    if (_btFrameBuffer.Count > _consumeIndex)
+                    if (_btFrameBuffer.Count > 0)
                     {
-                        var packet = _btFrameBuffer[_consumeIndex];
-                        _consumeIndex++;
+                        var packet = _btFrameBuffer[0];
+                        _btFrameBuffer.RemoveAt(0);
                         return new DataLinkReadResult<byte[]>()
                         {
                             Success = true,
@@ -181,7 +180,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
         }
 
         /// <summary>
-        /// Disposes the device only; the socket, reader and writer are not closed here.
+        /// Disposes the device and closes the socket; the status-change handler stays attached.
         /// </summary>
         public async Task<DisconnectFromDiveComputerResult> Disconnect()
         {
@@ -189,6 +188,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10
                 return new DisconnectFromDiveComputerResult(){Success = false, ErrorMessage = "Computer Already Disconnected", ErrorCode = 12};
             }
             _btDevice.Dispose();
+            _socket.Dispose();
             return new DisconnectFromDiveComputerResult(){Success = true};
         }
 

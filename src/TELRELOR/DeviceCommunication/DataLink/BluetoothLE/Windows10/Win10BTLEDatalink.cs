@@ -24,6 +24,10 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
         public const int TASK_DELAY_MS = 100;
         public const int HEADER_BYTES = 2;
         /// <summary>
+        /// Attribute protocol overhead of a write: one write carries at most MaxPduSize minus this.
+        /// </summary>
+        public const int ATT_HEADER_BYTES = 3;
+        /// <summary>
         /// Upper bound on a v1 chunk including its header; the usable payload is this minus
         /// HEADER_BYTES.
         /// </summary>
@@ -76,7 +80,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
         public async Task<DataLinkSendResult> SendAsync(byte[] bytes)
         {
             
-            if (_bluetoothLEDevice == null){
+            if (_bluetoothLEDevice == null || _tordefenCharacteristic == null){
                 return new DataLinkSendResult(){Success = false, ErrorCode = 9, ErrorMessage = "Device is disconnected. Cannot send data"};
             }
 
@@ -86,15 +90,15 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
             if (ConnectionProtocol == 1) // if using v1 protocol 
             {
                 
-                // With a MaxPduSize of 247 the payload is min(61, 247) - 2 = 59 bytes per chunk;
-                // with a PDU of 23 it is 21.
-                var usableDataSize = Math.Min(MAX_MTU_HEADER_SIZE,(int)_tordefenCharacteristic.Service.Session.MaxPduSize) - HEADER_BYTES;
+                // With a MaxPduSize of 247 a chunk is at most min(61, 247 - 3) - 2 = 59 bytes;
+                // with a PDU of 23 it is 18.
+                var usableDataSize = Math.Min(MAX_MTU_HEADER_SIZE,(int)_tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES) - HEADER_BYTES;
                 dataChunks = BluetoothLeChunker.ChunkData(bytes, usableDataSize) ;
             }
              else
             {
                 // using v2 protocol 
-                dataChunks = BluetoothLeChunker.ChunkData(bytes, (int)_tordefenCharacteristic.Service.Session.MaxPduSize);
+                dataChunks = BluetoothLeChunker.ChunkData(bytes, (int)_tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES);
             }
 
 
@@ -215,8 +219,10 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
 
         public async Task<DisconnectFromDiveComputerResult> Disconnect()
         {
-            // The characteristic is cleared even when the device turns out to be already
-            // disconnected.
+            // The characteristic is released, and cleared even when the device turns out to be
+            // already disconnected.
+            if (_tordefenCharacteristic != null)
+                _tordefenCharacteristic.ValueChanged -= OnBtleValueChanged;
             _tordefenCharacteristic = null;
             if (_bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected){ 
                 return new DisconnectFromDiveComputerResult(){Success = false, ErrorMessage = "Computer Already Disconnected", ErrorCode = 12};

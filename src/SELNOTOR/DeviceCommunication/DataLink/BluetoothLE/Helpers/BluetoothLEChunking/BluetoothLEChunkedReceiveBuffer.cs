@@ -5,8 +5,8 @@ using System.Linq;
 namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEChunking
 {
     /// <summary>
-    /// Reassembles incoming frames. In each frame, byte 0 is read as the frame index, byte 1 as the
-    /// total, and the rest is payload.
+    /// Reassembles incoming frames. In each frame, byte 0 is read as the total, byte 1 as the
+    /// zero-based frame index, as BluetoothLeChunker writes them, and the rest is payload.
     /// </summary>
     public class BluetoothLEChunkedReceiveBuffer
     {
@@ -25,20 +25,19 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
                 return;
 
             byte currentFrame, totalFrames;
-            currentFrame = data[0];
-            totalFrames = data[1];
+            currentFrame = data[1];
+            totalFrames = data[0];
 
             byte[] payload = new byte[data.Length - 2];
             Array.Copy(data, 2, payload, 0, data.Length - 2);
 
-            // Frame 0 starts a new message, discarding earlier bytes. It also marks the buffer
-            // complete at once, so a single-frame message is ready immediately.
+            // Frame 0 starts a new message, discarding earlier bytes and any earlier completion.
             if (currentFrame == 0)
             {
                 _bt_receiveDataBuffer = new List<byte>();
                 foreach (var @byte in payload)
                     _bt_receiveDataBuffer.Add(@byte);
-                Complete = true;
+                Complete = false;
             }
             else
             {
@@ -49,9 +48,9 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
                 }
             }
 
-            // Apart from frame 0, completion happens only when the index equals the total plus
-            // one.
-            if (currentFrame == totalFrames + 1)
+            // Completion happens when the last frame, index total minus one, arrives; a
+            // single-frame message is ready at its frame 0.
+            if (currentFrame == totalFrames - 1)
                 Complete = true;
         }
     }
