@@ -42,6 +42,7 @@ namespace DeviceCommunication.Tests
             Assert.Equal(new[] { 0 }, before.ConnectionProtocols);
             Assert.Equal(new[] { 1 }, after.ConnectionProtocols);
             Assert.Equal(3, (await _connector.GetAvailableConnectionProtocols("ABCDEF", 1)).ErrorCode);
+            Assert.Equal(3, (await _connector.ConnectToDeviceAsync("ABCDEF", 1)).ErrorCode);
             Assert.Equal(1, (await _connector.GetAvailableConnectionProtocols("not hex", 1)).ErrorCode);
         }
 

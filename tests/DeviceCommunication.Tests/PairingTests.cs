@@ -57,7 +57,7 @@ namespace DeviceCommunication.Tests
         }
 
         [Fact]
-        public async Task BadAddressOrUnknownTypeGivesCodeOne()
+        public async Task BadAddressUnknownDeviceOrUnknownTypeGivesCodeOne()
         {
             Classic(0x1A7DDA7113);
 
@@ -65,6 +65,10 @@ namespace DeviceCommunication.Tests
             Assert.Equal(1, (await Windows10DevicePairing.PairDeviceAsync("1A7DDA7113", 3, null)).ErrorCode);
             Assert.Equal(1, (await Windows10DevicePairing.UnpairAsync("zz", 1)).ErrorCode);
             Assert.Equal(1, (await Windows10DevicePairing.UnpairAsync("1A7DDA7113", 3)).ErrorCode);
+            Assert.Equal(1, (await Windows10DevicePairing.PairDeviceAsync("ABCDEF", 1, null)).ErrorCode);
+            Assert.Equal(1, (await Windows10DevicePairing.PairDeviceAsync("ABCDEF", 2, address => "0000")).ErrorCode);
+            Assert.Equal(1, (await Windows10DevicePairing.UnpairAsync("ABCDEF", 1)).ErrorCode);
+            Assert.Equal(1, (await Windows10DevicePairing.UnpairAsync("ABCDEF", 2)).ErrorCode);
         }
     }
 }

@@ -88,6 +88,16 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
 
             var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
 
+            if (device == null)
+            {
+                return new ConnectToDiveComputerResult
+                {
+                    Success = false,
+                    ErrorMessage = "Could not connect to bluetooth device",
+                    ErrorCode = 3
+                };
+            }
+
             var result = await device.GetRfcommServicesForIdAsync(RfcommServiceId.SerialPort);
 
             var service = result.Services.FirstOrDefault();
@@ -138,7 +148,9 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             {
                 // Each failed socket connect waits 500 ms and recurses with one fewer retry, so a
                 // call started with 4 makes at most 5 connect attempts, about 2 seconds of delay
-                // in all. Every attempt also looks the device and its services up again.
+                // in all. Every attempt releases its socket and device and looks them up again.
+                socket.Dispose();
+                device.Dispose();
                 if (retries > 0)
                 {
                     await Task.Delay(TimeSpan.FromMilliseconds(500));
@@ -184,7 +196,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
         private static async Task<QueryConnectionProtocolResult> QueryBTLEProtocol(ulong address)
         {
             // Returns null when no low energy device is known at this address; reported as code 3.
-            var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+            using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
             if (device == null)
             {
                 return new QueryConnectionProtocolResult
@@ -244,6 +256,8 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     {
                         result.ConnectionProtocols.Add(1);
                     }
+                    foreach (var gattService in services)
+                        gattService.Dispose();
                     return result;
                 default:
                     return new QueryConnectionProtocolResult()
@@ -257,7 +271,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
 
         private static async Task<QueryConnectionProtocolResult> QueryBTClassicProtocol(ulong address)
         {
-            var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+            using var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
             if (device == null)
             {
                 return new QueryConnectionProtocolResult
@@ -368,6 +382,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             switch (status)
             {
                 case GattCommunicationStatus.Unreachable:
+                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -376,6 +391,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     };
 
                 case GattCommunicationStatus.AccessDenied:
+                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -384,6 +400,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     };
 
                 case GattCommunicationStatus.ProtocolError:
+                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -407,6 +424,9 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     }
 
                     // The device answered, but neither known service is present.
+                    foreach (var gattService in services)
+                        gattService.Dispose();
+                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -416,6 +436,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 // Same status mapping as in QueryBTLEProtocol, so the error codes are the same for
                 // a query and a connect.
                 default:
+                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,

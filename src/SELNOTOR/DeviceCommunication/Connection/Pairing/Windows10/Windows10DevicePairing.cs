@@ -30,14 +30,14 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 
                         // Classic pairing answers every PIN request with a fixed "0000" instead of
                         // asking the caller.
-                        var resultSPP = await PairDevice(btClassicDevice.DeviceInformation, DevicePairingKinds.ProvidePin, (pairing, eventArgs) =>
+                        var resultSPP = await PairDevice(btClassicDevice?.DeviceInformation, DevicePairingKinds.ProvidePin, (pairing, eventArgs) =>
                         {
                             eventArgs.Accept("0000");
                         });
 
                         // AlreadyPaired counts as success, so calling this twice for the same
                         // device is harmless.
-                        if (resultSPP.Status == DevicePairingResultStatus.Paired || resultSPP.Status == DevicePairingResultStatus.AlreadyPaired)
+                        if (resultSPP?.Status == DevicePairingResultStatus.Paired || resultSPP?.Status == DevicePairingResultStatus.AlreadyPaired)
                         {
                             return new PairingResult() { Success = true };
                         }
@@ -45,7 +45,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                         {
                             // The status is appended to the message so the reason the pairing
                             // failed is visible.
-                            return new PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = String.Format("Could not pair the device. Try pairing from settings({0})", resultSPP.Status) };
+                            return new PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = String.Format("Could not pair the device. Try pairing from settings({0})", resultSPP?.Status) };
                         }
                     }
                 case 2:
@@ -55,7 +55,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                         // Only ProvidePin and ConfirmPinMatch are offered, so the handler's
                         // DisplayPin and ConfirmOnly branches apply only if Windows raises those
                         // kinds anyway.
-                        var result = await PairDevice(bluetoothLeDevice.DeviceInformation, DevicePairingKinds.ProvidePin | DevicePairingKinds.ConfirmPinMatch, async (pairing, eventArgs) =>
+                        var result = await PairDevice(bluetoothLeDevice?.DeviceInformation, DevicePairingKinds.ProvidePin | DevicePairingKinds.ConfirmPinMatch, async (pairing, eventArgs) =>
                         {
                             // Each branch must call Accept for pairing to go on; the default
                             // branch does not, so pairing cannot complete for an unknown kind.
@@ -100,7 +100,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 
 
                         // Paired and AlreadyPaired both mean the device ends up usable.
-                        if (result.Status == DevicePairingResultStatus.Paired || result.Status == DevicePairingResultStatus.AlreadyPaired)
+                        if (result?.Status == DevicePairingResultStatus.Paired || result?.Status == DevicePairingResultStatus.AlreadyPaired)
                         {
                             return new PairingResult() { Success = true };
                         }
@@ -118,13 +118,15 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 
         /// <summary>
         /// Subscribes the handler and asks for an encrypted, authenticated pairing; returns null if
-        /// PairAsync throws.
+        /// there is no device or PairAsync throws.
         /// </summary>
         private static async Task<DevicePairingResult> PairDevice(
         DeviceInformation device,
         DevicePairingKinds acceptedpairingKinds,
         Windows.Foundation.TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> onPairRequestHandler)
         {
+            if (device == null)
+                return null;
             var customPairing = device.Pairing.Custom;
 
             // The handler must be attached before PairAsync, because the pairing requests are
@@ -158,19 +160,24 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                 case 1:
                     {
                         var btClassicDevice = await BluetoothDevice.FromBluetoothAddressAsync(address);
-                        deviceInfo = btClassicDevice.DeviceInformation;
+                        deviceInfo = btClassicDevice?.DeviceInformation;
                         break;
                     }
                 case 2:
                     {
                         var btLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
-                        deviceInfo = btLEDevice.DeviceInformation;
+                        deviceInfo = btLEDevice?.DeviceInformation;
                         break;
                     }
                 default:
                     {
                         return new PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Unsupported connection type. Cannot pair." };
                     }
+            }
+
+            if (deviceInfo == null)
+            {
+                return new PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Could not find the device. Cannot unpair." };
             }
 
             if (!deviceInfo.Pairing.IsPaired)
@@ -194,6 +201,8 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                 await Task.Delay(2000);
                 unpairingResult = await deviceInfo.Pairing.UnpairAsync();
             }
+            if (unpairingResult.Status == DeviceUnpairingResultStatus.Unpaired)
+                return new PairingResult() { Success = true };
             // The message carries the status of the last attempt.
             return new PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = String.Format("Could not unpair:{0}", unpairingResult.Status) };
         }
