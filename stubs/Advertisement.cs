@@ -64,7 +64,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
             {
                 BluetoothAddress = device.BluetoothAddress,
                 Advertisement = new BluetoothLEAdvertisement { LocalName = device.Name },
-                RawSignalStrengthInDBm = (short)device.SignalStrength
+                RawSignalStrengthInDBm = (short)(device.SignalStrength ?? 0)
             });
         }
     }

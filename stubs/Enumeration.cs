@@ -53,7 +53,8 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// A record of a known device; Properties holds only the requested keys that it knows.
+    /// A record of a known device; Properties holds each requested key, null where the device
+    /// reports no value.
     /// </summary>
     public class DeviceInformation
     {
@@ -68,9 +69,9 @@ namespace Windows.Devices.Enumeration
                 ["System.Devices.AepService.ProtocolId"] = device.ProtocolId,
                 ["System.Devices.Aep.SignalStrength"] = device.SignalStrength,
                 ["System.Devices.Aep.IsConnected"] = device.IsConnected,
-                ["System.Devices.Aep.Bluetooth.Le.IsConnectable"] = device.IsLowEnergy && device.InRange,
+                ["System.Devices.Aep.Bluetooth.Le.IsConnectable"] = device.IsLowEnergy ? device.InRange : null,
             };
-            Properties = requestedProperties.Distinct().Where(known.ContainsKey).ToDictionary(key => key, key => known[key]);
+            Properties = requestedProperties.Distinct().ToDictionary(key => key, key => known.GetValueOrDefault(key));
         }
 
         public string Id => _device.Id;
@@ -85,13 +86,12 @@ namespace Windows.Devices.Enumeration
         }
 
         /// <summary>
-        /// Finds a known device by its id, or else the first one a selector string matches.
+        /// Finds a known device by its id; a selector, an unknown id or the id of an unpaired device
+        /// out of range is not found.
         /// </summary>
         public static Task<DeviceInformation> CreateFromIdAsync(string deviceId, IEnumerable<string> additionalProperties, DeviceInformationKind kind)
         {
-            var devices = SimulatedBluetooth.Devices;
-            var device = devices.FirstOrDefault(d => d.Id == deviceId)
-                         ?? devices.FirstOrDefault(d => deviceId.Contains(":=") && SimulatedBluetooth.Matches(d, deviceId));
+            var device = SimulatedBluetooth.Devices.FirstOrDefault(d => d.Id == deviceId && (d.InRange || d.IsPaired));
             if (device == null)
                 throw new ArgumentException("Element not found: " + deviceId);
             return Task.FromResult(new DeviceInformation(device, additionalProperties));

@@ -17,7 +17,7 @@ namespace StandIn
         internal static readonly Guid LowEnergyProtocolId = Guid.Parse("bb7bb05e-5972-42b5-94fc-76eaa7084d49");
 
         internal bool inRange = true;
-        internal int signalStrength = -60;
+        internal int? signalStrength = -60;
 
         public ulong BluetoothAddress { get; set; }
         public string Name { get; set; }
@@ -29,7 +29,10 @@ namespace StandIn
         /// </summary>
         public string Pin { get; set; }
         public bool InRange { get => inRange; init => inRange = value; }
-        public int SignalStrength { get => signalStrength; init => signalStrength = value; }
+        /// <summary>
+        /// Null when the device reports none.
+        /// </summary>
+        public int? SignalStrength { get => signalStrength; init => signalStrength = value; }
         /// <summary>
         /// Low energy: the GATT services offered, each a service uuid with its one characteristic uuid.
         /// </summary>
@@ -115,7 +118,7 @@ namespace StandIn
             Changed?.Invoke(device, inRange ? DeviceChange.CameInRange : DeviceChange.WentOutOfRange);
         }
 
-        public static void SetSignalStrength(ulong address, int signalStrength)
+        public static void SetSignalStrength(ulong address, int? signalStrength)
         {
             var device = Find(address);
             device.signalStrength = signalStrength;

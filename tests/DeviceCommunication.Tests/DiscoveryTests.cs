@@ -16,8 +16,9 @@ namespace DeviceCommunication.Tests
         [Fact]
         public async Task ScanFindsBothKindsThenStopsAndListsBondedDevices()
         {
-            Classic(0x1A7DDA7113, name: "Classic DC");
+            var classic = Classic(0x1A7DDA7113, name: "Classic DC");
             LowEnergy(0xC0FFEE, paired: true, name: "LE DC");
+            SimulatedBluetooth.SetSignalStrength(0xC0FFEE, null);
             var found = new ConcurrentDictionary<string, DiscoveredDevice>();
             var bothFound = new TaskCompletionSource<bool>();
             _discoverer.OnDeviceDiscovered += (s, d) =>
@@ -37,11 +38,46 @@ namespace DeviceCommunication.Tests
             Assert.True(scan.Success);
             Assert.Equal((int)ScanType.Dual, scan.InitiatedScanType);
             Assert.Equal((int)ConnectionType.BluetoothClassic, found["Classic DC"].ConnectionType);
+            Assert.Equal(classic.Id, found["Classic DC"].Id);
             Assert.Equal((int)ConnectionType.BluetoothLE, found["LE DC"].ConnectionType);
+            Assert.Equal(0, found["LE DC"].SignalStrength);
             Assert.True(stop.Success);
             var paired = Assert.Single(bonded);
             Assert.Equal("LE DC", paired.Name);
             Assert.True(paired.Bonded);
+        }
+
+        [Fact]
+        public async Task BondedClassicDevicesOfOneNameKeepTheirOwnIds()
+        {
+            var first = Classic(0x1A7DDA7113, paired: true);
+            var second = Classic(0x1A7DDA7114, paired: true);
+
+            var bonded = await _discoverer.GetBondedDevicesAsync();
+
+            Assert.Equal(new[] { first.Id, second.Id }, bonded.Select(d => d.Id));
+        }
+
+        [Fact]
+        public async Task NewScanStopsTheLastAndOutlivesADeviceThatCameAndWent()
+        {
+            LowEnergy(0xC0FFEE);
+            var finished = new TaskCompletionSource<bool>();
+            var laterFound = new TaskCompletionSource<bool>();
+            _discoverer.OnScanFinished += (s, e) => finished.TrySetResult(true);
+            _discoverer.OnDeviceDiscovered += (s, d) =>
+            {
+                if (d.Name == "Later DC") laterFound.TrySetResult(true);
+            };
+
+            await _discoverer.ScanForDevicesAsync((int)ScanType.Dual);
+            await _discoverer.ScanForDevicesAsync((int)ScanType.BluetoothLE);
+            await Within(finished);
+            LowEnergy(0xBEEF, name: "Passing DC");
+            SimulatedBluetooth.SetInRange(0xBEEF, false);
+            LowEnergy(0xF00D, name: "Later DC");
+            await Within(laterFound);
+            await _discoverer.StopScanForDevicesAsync();
         }
 
         [Fact]
@@ -84,20 +120,27 @@ namespace DeviceCommunication.Tests
             LowEnergy(0xC0FFEE);
             var discovered = new TaskCompletionSource<bool>();
             var updated = new TaskCompletionSource<int>();
+            var noSignalUpdated = new TaskCompletionSource<int>();
             var removed = new TaskCompletionSource<string>();
             _discoverer.OnDeviceDiscovered += (s, d) => discovered.TrySetResult(true);
-            _discoverer.OnDeviceUpdated += (s, d) => updated.TrySetResult(d.SignalStrength);
+            _discoverer.OnDeviceUpdated += (s, d) =>
+            {
+                if (!updated.TrySetResult(d.SignalStrength)) noSignalUpdated.TrySetResult(d.SignalStrength);
+            };
             _discoverer.OnDeviceRemoved += (s, d) => removed.TrySetResult(d.Name);
 
             await _discoverer.ScanForDevicesAsync((int)ScanType.BluetoothLE);
             await Within(discovered);
             SimulatedBluetooth.SetSignalStrength(0xC0FFEE, -42);
             var signal = await Within(updated);
+            SimulatedBluetooth.SetSignalStrength(0xC0FFEE, null);
+            var noSignal = await Within(noSignalUpdated);
             SimulatedBluetooth.SetInRange(0xC0FFEE, false);
             var name = await Within(removed);
             await _discoverer.StopScanForDevicesAsync();
 
             Assert.Equal(-42, signal);
+            Assert.Equal(0, noSignal);
             Assert.Equal("LE DC", name);
         }
 

@@ -24,8 +24,8 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
         private readonly Dictionary<String, DiscoveredDevice> _discoveredDevices = new Dictionary<String, DiscoveredDevice>();
         /// <summary>
         /// Pending watcher events, keyed by device id. TryAdd keeps only the first pending event
-        /// per id, so a later Updated or Removed for the same id is dropped until the first is
-        /// processed.
+        /// per id, so a later Added or Updated for the same id is dropped until the first is
+        /// processed; a Removed replaces the pending event.
         /// </summary>
         private readonly ConcurrentDictionary<String, (String, DeviceInformationKind, Int32)> _incomingAction = new ConcurrentDictionary<String, (String, DeviceInformationKind, Int32)>();
         private DeviceWatcher _bluetoothDeviceWatcher;
@@ -300,11 +300,9 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
 
         private void StartBluetoothDeviceWatcher(List<String> AQSFilters)
         {
-            // Only a watcher in the Started state is stopped before it is replaced. Its handlers
-            // stay attached, and its Stopped event clears the scanning flag, which can end the new
-            // loop.
-            if (this._bluetoothDeviceWatcher != null && this._bluetoothDeviceWatcher.Status == DeviceWatcherStatus.Started)
-                _bluetoothDeviceWatcher.Stop();
+            // A running watcher is stopped before it is replaced. Its handlers stay attached, but
+            // its Stopped event no longer clears the scanning flag of the new one.
+            this.StopDeviceWatcher(this._bluetoothDeviceWatcher);
 
             this._bluetoothDeviceWatcher = DeviceInformation.CreateWatcher(this.buildAQSFilter(AQSFilters), AdditionalProps);
 
@@ -337,10 +335,14 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
                 if (args == null)
                     return;
 
-                _incomingAction.TryAdd(args.Id, (args.Id, args.Kind, (Int32)HandlerAction.Removed));
+                _incomingAction[args.Id] = (args.Id, args.Kind, (Int32)HandlerAction.Removed);
             };
 
-            _bluetoothDeviceWatcher.Stopped += (sender, args) => this._isScanning = false;
+            _bluetoothDeviceWatcher.Stopped += (sender, args) =>
+            {
+                if (sender == this._bluetoothDeviceWatcher)
+                    this._isScanning = false;
+            };
 
             // The flag is set and the queue cleared before the loop starts. Otherwise the loop
             // would exit at once, or process events left over from a previous scan.
@@ -348,14 +350,16 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
             _incomingAction.Clear();
 
             // This is fire-and-forget async void. It runs until a Stopped event clears the
-            // scanning flag, and an exception thrown inside it is not observed by the caller.
+            // scanning flag or a new watcher replaces its own, and an exception thrown inside it
+            // is not observed by the caller.
             this.IncomingActionHandler();
             this._bluetoothDeviceWatcher.Start();
         }
 
         private async void IncomingActionHandler()
         {
-            while (this._isScanning)
+            var watcher = this._bluetoothDeviceWatcher;
+            while (this._isScanning && watcher == this._bluetoothDeviceWatcher)
             {
                 await Task.Delay(INCOMING_HANDLER_DELAY_MS);
 
@@ -371,7 +375,8 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
                     continue;
 
                 var (id, kind, action) = actionData;
-                var deviceInformation = await DeviceInformation.CreateFromIdAsync(id, AdditionalProps, kind);
+                // A removed device is not looked up: its record may be gone.
+                var deviceInformation = action == (Int32)HandlerAction.Removed ? null : await DeviceInformation.CreateFromIdAsync(id, AdditionalProps, kind);
 
                 switch (action)
                 {
@@ -391,9 +396,9 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
                             if (!storedDeviceFound)
                                 break;
 
-                            // This cast throws if the refreshed record lacks a signal strength,
-                            // unlike the defaulted read used when a device is added.
-                            storedDevice.SignalStrength = (Int32)deviceInformation.Properties[SIGNAL_STRENGTH];
+                            // A refreshed record without a signal strength reads 0, as when a
+                            // device is added.
+                            storedDevice.SignalStrength = deviceInformation.Properties[SIGNAL_STRENGTH] as Int32? ?? 0;
 
                             this.OnDeviceUpdated?.Invoke(this, storedDevice);
                             break;

@@ -31,12 +31,11 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
             // Classic Bluetooth
             if ((Guid)deviceInformation.Properties[Constants.AepProtocolId] == Guid.Parse(Constants.BluetoothClassicProtocolGuid))
             {
-                // The classic branch replaces the record id with a selector built from the device
-                // name and stores that selector as the Id. Two classic devices sharing a name
-                // therefore get the same Id.
-                deviceId = BluetoothDevice.GetDeviceSelectorFromDeviceName(deviceInformation.Name);
-                // The display name comes from a second lookup by the selector, not from the
-                // incoming record. This awaits a further device query for every device mapped.
+                // The classic branch stores the record id as the Id, so two classic devices sharing
+                // a name keep their own Ids.
+                deviceId = deviceInformation.Id;
+                // The display name comes from a second lookup by that id, not from the incoming
+                // record. This awaits a further device query for every device mapped.
                 deviceInfoDisp = await DeviceInformation.CreateFromIdAsync(deviceId);
 
                 discoveredDevice.Id = deviceId;
@@ -54,14 +53,10 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
             }
 
             // BLE
-            if ((Guid)deviceInformation.Properties[Constants.AepProtocolId] == Guid.Parse(Constants.BleProtocolGuid))
-                deviceId = BluetoothLEDevice.GetDeviceSelectorFromDeviceName(deviceInformation.Name);
-            else
-                deviceId = deviceInformation.Id;
+            deviceId = deviceInformation.Id;
 
-            // For BLE the name lookup also uses a selector built from the name. Any other protocol
-            // looks up its own id. Unlike the classic branch, the stored Id stays the original
-            // record id.
+            // BLE and any other protocol look up their own id too, and the stored Id stays the
+            // original record id.
             deviceInfoDisp = await DeviceInformation.CreateFromIdAsync(deviceId);
 
             discoveredDevice.Id = deviceInformation.Id;
@@ -78,12 +73,12 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
         }
 
         /// <summary>
-        /// Returns the default only when the key is missing. A key present with a null or
+        /// Returns the default when the key is missing or its value is null. A key present with a
         /// differently typed value still throws on the cast.
         /// </summary>
         private static T GetPropertyValueOrDefault<T>(DeviceInformation deviceInformation, String propertyName, T defaultValue)
         {
-            if (!deviceInformation.Properties.ContainsKey(propertyName))
+            if (!deviceInformation.Properties.ContainsKey(propertyName) || deviceInformation.Properties[propertyName] == null)
                 return defaultValue;
 
             return (T)deviceInformation.Properties[propertyName];
