@@ -378,11 +378,13 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             var serviceResult = await bluetoothLeDevice.GetGattServicesAsync(BluetoothCacheMode.Uncached);
 
             var status = serviceResult.Status;
-            
+            // Only a successful lookup can hand the device on to a data link.
+            if (status != GattCommunicationStatus.Success)
+                bluetoothLeDevice.Dispose();
+
             switch (status)
             {
                 case GattCommunicationStatus.Unreachable:
-                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -391,7 +393,6 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     };
 
                 case GattCommunicationStatus.AccessDenied:
-                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -400,7 +401,6 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     };
 
                 case GattCommunicationStatus.ProtocolError:
-                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
@@ -436,7 +436,6 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 // Same status mapping as in QueryBTLEProtocol, so the error codes are the same for
                 // a query and a connect.
                 default:
-                    bluetoothLeDevice.Dispose();
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
