@@ -205,17 +205,17 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
         public async Task<StopScanForDevicesResult> StopScanForDevicesAsync()
         {
             // True when there is no device watcher or it is neither started nor finished
-            // enumerating. Despite the name, this means the device watcher is not running.
-            Boolean deviceWatcherStartedOrCompleted = _bluetoothDeviceWatcher == null
-                                                   || (_bluetoothDeviceWatcher.Status != DeviceWatcherStatus.Started
-                                                       && _bluetoothDeviceWatcher.Status != DeviceWatcherStatus.EnumerationCompleted);
+            // enumerating.
+            Boolean deviceWatcherNotRunning = _bluetoothDeviceWatcher == null
+                                           || (_bluetoothDeviceWatcher.Status != DeviceWatcherStatus.Started
+                                               && _bluetoothDeviceWatcher.Status != DeviceWatcherStatus.EnumerationCompleted);
 
             Boolean leWatcherNotStarted = _bluetoothLeAdvertisementWatcher == null
                                           || _bluetoothLeAdvertisementWatcher.Status != BluetoothLEAdvertisementWatcherStatus.Started;
 
             // The stop call fails only if neither watcher is running. If either one is running,
             // both are asked to stop.
-            if (deviceWatcherStartedOrCompleted && leWatcherNotStarted)
+            if (deviceWatcherNotRunning && leWatcherNotStarted)
                 return new StopScanForDevicesResult() { Success = false, ErrorMessage = "Cannot stop: Scan not in progress", ErrorCode = 1 };
 
             this.StopDeviceWatcher(this._bluetoothDeviceWatcher);
