@@ -358,7 +358,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     return await ConnectBTClassicAsync(addressString);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //ignore
             }
@@ -488,12 +488,11 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
             catch (Exception ex)
             {
-                var exException = ex;
                 service.Dispose();
                 return new ConnectToDiveComputerResult()
                 {
                     Success = false,
-                    ErrorMessage = string.Format("Exception getting characteristic: {0}\n {1}", exException,
+                    ErrorMessage = string.Format("Exception getting characteristic: {0}\n {1}", ex,
                         bluetoothLeDevice.BluetoothAddress),
                     ErrorCode = 6
                 };
@@ -523,11 +522,10 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
             catch (Exception ex)
             {
-                var exException = ex;
                 return new ConnectToDiveComputerResult()
                 {
                     Success = false,
-                    ErrorMessage = string.Format("Exception writing notification: {0}", exException),
+                    ErrorMessage = string.Format("Exception writing notification: {0}", ex),
                     ErrorCode = 6
                 };
             }
@@ -613,11 +611,10 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
             catch (Exception ex)
             {
-                var exException = ex;
                 return new ConnectToDiveComputerResult()
                 {
                     Success = false,
-                    ErrorMessage = string.Format("Exception getting characteristic: {0}\n {1}", exException,
+                    ErrorMessage = string.Format("Exception getting characteristic: {0}\n {1}", ex,
                         bluetoothLeDevice.BluetoothAddress),
                     ErrorCode = 6
                 };
@@ -645,11 +642,10 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
             catch (Exception ex)
             {
-                var exException = ex;
                 return new ConnectToDiveComputerResult()
                 {
                     Success = false,
-                    ErrorMessage = string.Format("Exception writing notification: {0}", exException),
+                    ErrorMessage = string.Format("Exception writing notification: {0}", ex),
                     ErrorCode = 6
                 };
             }

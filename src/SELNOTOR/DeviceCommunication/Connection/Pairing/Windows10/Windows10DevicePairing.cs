@@ -135,10 +135,9 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 
             try
             {
-                var result = await device.Pairing.Custom.PairAsync(acceptedpairingKinds, DevicePairingProtectionLevel.EncryptionAndAuthentication);
-                return result;
+                return await device.Pairing.Custom.PairAsync(acceptedpairingKinds, DevicePairingProtectionLevel.EncryptionAndAuthentication);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
