@@ -9,6 +9,7 @@ using SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10;
 using SELNOTOR.DeviceCommunication.Connection.Windows10;
 using SELNOTOR.DeviceCommunication.Discovery.Windows10;
 using StandIn;
+using TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10;
 using TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Discovery;
 
 const string ClassicAddress = "1A7DDA7113", LowEnergyAddress = "C0FFEE0042", LowEnergyPin = "246810";
@@ -16,7 +17,7 @@ var timeout = TimeSpan.FromSeconds(5);
 void Show(string step, bool success, int errorCode, string errorMessage, string data = "") =>
     Console.WriteLine($"{step}: Success={success} ErrorCode={errorCode} ErrorMessage={errorMessage} {data}");
 
-SimulatedBluetooth.AddDevice(new SimulatedDevice { BluetoothAddress = 0x1A7DDA7113, Name = "Classic dive computer", ClassOfDevice = 526084, Pin = "0000" });
+SimulatedBluetooth.AddDevice(new SimulatedDevice { BluetoothAddress = 0x1A7DDA7113, Name = "Classic dive computer", ClassOfDevice = Windows10DeviceConnector.BT_CLASSIC_CLASS_OF_DEVICE, Pin = "0000" });
 var lowEnergy = new SimulatedDevice { BluetoothAddress = 0xC0FFEE0042, Name = "LE dive computer", IsLowEnergy = true, Pin = LowEnergyPin };
 lowEnergy.GattServices.Add((Guid.Parse(Constants.BtleUuids.SERVICE_PCHMP_UP), Guid.Parse(Constants.BtleUuids.CHARACTERISTIC_PCHMP_UP)));
 SimulatedBluetooth.AddDevice(lowEnergy);
@@ -57,7 +58,7 @@ foreach (var (address, connectionType) in new[] { (ClassicAddress, 1), (LowEnerg
         continue;
     var link = connect.DeviceConnection;
     link.OnDeviceDisconnected += (sender, disconnectedAddress) => Console.WriteLine("Disconnected: " + disconnectedAddress);
-    var message = connectionType == 1 ? text.Append((byte)0xC0).ToArray() : text;
+    var message = connectionType == 1 ? text.Append(Win10BTClassicDatalink.SLIP_END).ToArray() : text;
     var send = await link.SendAsync(message);
     Show("Send", send.Success, send.ErrorCode, send.ErrorMessage, Convert.ToHexString(message));
     var read = await link.readFrameAsync(2000);

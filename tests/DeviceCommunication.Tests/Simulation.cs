@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Assets.Scripts.DeviceCommunication;
+using SELNOTOR.DeviceCommunication.Connection.Windows10;
 using StandIn;
 using Xunit;
 
@@ -24,7 +25,7 @@ namespace DeviceCommunication.Tests
         {
             return SimulatedBluetooth.AddDevice(new SimulatedDevice
             {
-                BluetoothAddress = address, Name = name, Pin = pin, IsPaired = paired, ClassOfDevice = 526084
+                BluetoothAddress = address, Name = name, Pin = pin, IsPaired = paired, ClassOfDevice = Windows10DeviceConnector.BT_CLASSIC_CLASS_OF_DEVICE
             });
         }
 

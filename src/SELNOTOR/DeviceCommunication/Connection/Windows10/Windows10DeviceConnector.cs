@@ -56,7 +56,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     return new ConnectToDiveComputerResult()
                     {
                         Success = false,
-                        ErrorCode = 2,
+                        ErrorCode = ConnectToDiveComputerResult.UNKNOWN_CONNECTION_TYPE,
                         ErrorMessage =
                             string.Format("Cannot connect to dive computer: unknown connection type [{0}]",
                                 connectionType)
@@ -82,7 +82,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not parse address [" + addressString + "]",
-                    ErrorCode = 1
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_PARSE_ADDRESS
                 };
             }
 
@@ -94,7 +94,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not connect to bluetooth device",
-                    ErrorCode = 3
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_CONNECT
                 };
             }
 
@@ -342,7 +342,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not parse address [" + addressString + "]",
-                    ErrorCode = 1
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_PARSE_ADDRESS
                 };
             }
 
@@ -371,7 +371,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not connect to bluetooth le device",
-                    ErrorCode = 3
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_CONNECT
                 };
             }
 

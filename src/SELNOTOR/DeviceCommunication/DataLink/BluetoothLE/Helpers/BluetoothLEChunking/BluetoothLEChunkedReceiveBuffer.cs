@@ -28,8 +28,8 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
             currentFrame = data[1];
             totalFrames = data[0];
 
-            byte[] payload = new byte[data.Length - 2];
-            Array.Copy(data, 2, payload, 0, data.Length - 2);
+            byte[] payload = new byte[data.Length - HEADER_FRAMES_LENGTH];
+            Array.Copy(data, HEADER_FRAMES_LENGTH, payload, 0, data.Length - HEADER_FRAMES_LENGTH);
 
             // Frame 0 starts a new message, discarding earlier bytes and any earlier completion.
             if (currentFrame == 0)
