@@ -1,4 +1,4 @@
-// Example caller: runs every job of the library on the stand-in's simulated dive computers.
+// Example caller: discovers, pairs, connects and exchanges a message with the stand-in's simulated dive computers.
 using System;
 using System.Linq;
 using System.Text;
