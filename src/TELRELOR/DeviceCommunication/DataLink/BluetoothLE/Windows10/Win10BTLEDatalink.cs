@@ -92,13 +92,13 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
                 
                 // With a MaxPduSize of 247 a chunk is at most min(61, 247 - 3) - 2 = 59 bytes;
                 // with a PDU of 23 it is 18.
-                var usableDataSize = Math.Min(MAX_MTU_HEADER_SIZE,(int)_tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES) - HEADER_BYTES;
+                var usableDataSize = Math.Min(MAX_MTU_HEADER_SIZE,_tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES) - HEADER_BYTES;
                 dataChunks = BluetoothLeChunker.ChunkData(bytes, usableDataSize) ;
             }
              else
             {
                 // using v2 protocol 
-                dataChunks = BluetoothLeChunker.ChunkData(bytes, (int)_tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES);
+                dataChunks = BluetoothLeChunker.ChunkData(bytes, _tordefenCharacteristic.Service.Session.MaxPduSize - ATT_HEADER_BYTES);
             }
 
 
